@@ -24,7 +24,7 @@ public enum CaptOutcome { Printed, Canceled, Failed, ServiceError, LinkLost }
 public enum CaptPhase { Waiting, Sending, Printing, Held }
 
 // A raw packet stream to the printer.
-public interface ICaptLink
+public interface ICaptLink : IDisposable
 {
     void Send(ReadOnlySpan<byte> packet);
     byte[] Receive(int max, TimeSpan timeout);

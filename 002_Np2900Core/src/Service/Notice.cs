@@ -261,7 +261,7 @@ public sealed class NoticeCenter(Func<string, string> printerName)
     public void OnLook(string serial, CaptCondition condition)
     {
         if (
-            condition is not (CaptCondition.Printing or CaptCondition.Idle or CaptCondition.Ready or CaptCondition.Warming)
+            condition is not (CaptCondition.Printing or CaptCondition.Finishing or CaptCondition.Ready or CaptCondition.Warming)
         )
             return;
 

@@ -725,7 +725,7 @@ public sealed class PrintService : IDisposable
         }
 
         /// <summary>Stores a printing's progress when it changes.</summary>
-        private sealed class Progress : IProgress<JobProgress>
+        private sealed class Progress : IProgress<CaptProgress>
         {
             private readonly PrintService _s;
             private readonly JobRecord _r;
@@ -734,7 +734,7 @@ public sealed class PrintService : IDisposable
             public Progress(Worker w, JobRecord r, int startAt)
             { _s = w._s; _r = r; _startAt = startAt; }
 
-            public void Report(JobProgress p)
+            public void Report(CaptProgress p)
             {
                 bool dirty = false;
                 if (_r.Pages != p.Pages) { _r.Pages = p.Pages; dirty = true; }

@@ -181,5 +181,20 @@ public sealed partial class PrinterBook
             : new([], unbound, false);
     }
 
+    /// <summary>Writes the table through a temporary file moved over it, so a crash leaves the old one.</summary>
+    void Save()
+    {
+        string json;
+        lock (_gate)
+        {
+            json = JsonSerializer.Serialize(_entries, Opts);
+        }
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
+        var tmp = _path + ".tmp";
+        File.WriteAllText(tmp, json);
+        File.Move(tmp, _path, true);
+        Changed?.Invoke();
+    }
+
     static readonly JsonSerializerOptions Opts = new() { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 }
