@@ -15,11 +15,11 @@ public class PrintServiceTests
 
         var job = rig.Service.Submit(rig.Pdf(2, a4: true), "letter", 1);
         var r = rig.UntilState(job.Id, JobState.Printed);
+        ServiceRig.Until(() => Path.GetDirectoryName(r.File) == rig.Done, "the file moved to done/");
 
         Assert.Equal(2, r.Pages);
         Assert.Equal(2, r.PagesPrinted);
         Assert.Equal("job.printed", r.MessageKey);
-        Assert.Equal(rig.Done, Path.GetDirectoryName(r.File));
         Assert.True(File.Exists(r.File));
         Assert.Contains(rig.Notices.All(), n => n.Kind == NoticeKind.Printed && n.JobId == job.Id);
         Assert.Equal(2, printer.Pages.Count);
