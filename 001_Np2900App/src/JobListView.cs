@@ -54,7 +54,7 @@ internal sealed class JobListView
     }
 
     /// <summary>A printer that can be acted on right now: it is waiting for somebody, or it stopped.</summary>
-    private static bool NeedsHand(Group g) => g.State.Kind is HeroKind.NeedAttention or HeroKind.Error
+    private static bool NeedsHand(Group g) => g.State.Kind is HeroKind.Attention or HeroKind.Error
         || g.Jobs.Any(j => j.State == JobState.Failed);
 
     public (int Open, bool Attention) Refresh(bool draw)
@@ -126,9 +126,9 @@ internal sealed class JobListView
     }
 
     /// <summary>The printer's heartbeat: busy when it needs a person, good when it can work on its own, grey otherwise.</summary>
-    private static Color HealthColor(Group g) => g.State.Kind is HeroKind.NeedAttention or HeroKind.Error
+    private static Color HealthColor(Group g) => g.State.Kind is HeroKind.Attention or HeroKind.Error
         ? Palette.Busy
-        : g.State.Kind < HeroKind.NeedAttention ? Palette.Good : Palette.Gray;
+        : g.State.Kind < HeroKind.Attention ? Palette.Good : Palette.Gray;
 
     private UIElement Header(Group g, bool viewed)
     {
@@ -151,9 +151,9 @@ internal sealed class JobListView
         panel.Children.Add(head);
         // Why the printer is where it is, once, above its jobs -- so it is
         // said once and not repeated on every line.
-        if (g.State.Kind != HeroKind.Idle)
+        if (g.State.Kind != HeroKind.Ready)
         {
-            var needs = g.State.Kind is HeroKind.NeedAttention or HeroKind.Error;
+            var needs = g.State.Kind is HeroKind.Attention or HeroKind.Error;
             panel.Children.Add(new TextBlock
             {
                 Text = UiParts.Short(L10n.T(g.State.TitleKey)), FontSize = 12,
@@ -197,7 +197,7 @@ internal sealed class JobListView
         // alone. Any other job falls back to "job.<state>" in lower case.
         var timing = j.StateKey.Length > 0
             ? UiParts.Short(L10n.T(j.StateKey)) + (pageProgress.Length > 0 && j.State != JobState.Queued ? "  ·  " + pageProgress : "")
-            : j.State is JobState.Printing or JobState.Paused && pageProgress.Length > 0 ? pageProgress
+            : j.State is JobState.Printing or JobState.Held && pageProgress.Length > 0 ? pageProgress
             : L10n.T("job." + j.State.ToString().ToLowerInvariant());
         if (j.OtherSize) timing += "  ·  " + L10n.T("job.othersize");
         mid.Children.Add(new TextBlock
@@ -215,7 +215,7 @@ internal sealed class JobListView
         cancel.Click += (_, _) => { cancel.IsEnabled = false; _app.Service.Cancel(j.Id); };
         Grid.SetColumn(cancel, 2);
         grid.Children.Add(cancel);
-        return UiParts.Card(grid, hairline: true);
+        return UiParts.Card(grid, mine: true);
     }
 
     /// <summary>Red, with what to do: what happened (the device's own words in the tooltip),

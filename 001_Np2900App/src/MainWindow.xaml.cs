@@ -304,24 +304,24 @@ public partial class MainWindow : Window
         var (color, path) = n.Kind switch
         {
             NoticeKind.Printed => (Palette.Good, "M 5,12 L 10,17 L 19,7"),
-            NoticeKind.Added => (Palette.Purple, "M 12,5 L 12,19 M 5,12 L 19,12"),
-            NoticeKind.JobProgress => (Palette.Busy, "M 12,6 L 12,13 M 12,17.5 L 12,18"),
+            NoticeKind.NewPrinter => (Palette.Purple, "M 12,5 L 12,19 M 5,12 L 19,12"),
+            NoticeKind.NeedsHand => (Palette.Busy, "M 12,6 L 12,13 M 12,17.5 L 12,18"),
             _ => (Palette.Bad, "M 12,6 L 12,13 M 12,17.5 L 12,18"),
         };
 
         var msg = n.Kind switch
         {
             NoticeKind.Printed => L10n.F("bell.printed", n.JobName),
-            NoticeKind.JobProblem => L10n.F(n.Partial ? "bell.partial" : "bell.failed", n.JobName),
-            NoticeKind.Added => L10n.T("bell.newprinter"),
+            NoticeKind.Failed => L10n.F(n.Partial ? "bell.partial" : "bell.failed", n.JobName),
+            NoticeKind.NewPrinter => L10n.T("bell.newprinter"),
             _ => L10n.F("bell.hand", n.PrinterName),
         };
         // The second line: what went wrong, how far a job got, or the new printer's serial.
         var detail = n.Kind switch
         {
-            NoticeKind.JobProgress => $"{Short(L10n.T(n.Key))}  ·  {n.JobName}",
-            NoticeKind.JobProblem => Short(L10n.T(n.Key)),
-            NoticeKind.Added => L10n.F("printer.serial.fmt", n.Serial),
+            NoticeKind.NeedsHand => $"{Short(L10n.T(n.Key))}  ·  {n.JobName}",
+            NoticeKind.Failed => Short(L10n.T(n.Key)),
+            NoticeKind.NewPrinter => L10n.F("printer.serial.fmt", n.Serial),
             _ => "",
         };
 
@@ -353,9 +353,9 @@ public partial class MainWindow : Window
         };
         body.Children.Add(headline);
         if (detail.Length > 0)
-            body.Children.Add(new TextBlock { Text = detail, FontSize = 12, Foreground = Palette.Brush(n.Kind == NoticeKind.JobProblem ? Palette.Bad : n.Kind == NoticeKind.Added ? Palette.Muted : Palette.AmberText), TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap, Margin = new Thickness(0, 1, 0, 0) });
+            body.Children.Add(new TextBlock { Text = detail, FontSize = 12, Foreground = Palette.Brush(n.Kind == NoticeKind.Failed ? Palette.Bad : n.Kind == NoticeKind.NewPrinter ? Palette.Muted : Palette.AmberText), TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap, Margin = new Thickness(0, 1, 0, 0) });
         var infoLine = new WrapPanel { Margin = new Thickness(0, 3, 0, 0) };
-        var place = n.Kind == NoticeKind.Added
+        var place = n.Kind == NoticeKind.NewPrinter
             ? "" : n.PrinterName + "  ·  ";
         infoLine.Children.Add(new TextBlock { Text = $"{place}{n.At:HH:mm}", FontSize = 11.5, Foreground = Palette.Brush(Palette.Muted), VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.NoWrap });
         if (n.State == NoticeState.Open)
@@ -406,7 +406,7 @@ public partial class MainWindow : Window
             if (n.State != NoticeState.Open) return;
             BellPopup.IsOpen = false;
             // Sending you to Printer is just navigation — the notice stays as it was.
-            if (n.Kind == NoticeKind.Added) Dispatcher.BeginInvoke(ShowPrinterTab, System.Windows.Threading.DispatcherPriority.Input);
+            if (n.Kind == NoticeKind.NewPrinter) Dispatcher.BeginInvoke(ShowPrinterTab, System.Windows.Threading.DispatcherPriority.Input);
             else if (n.Kind != NoticeKind.Printed) Dispatcher.BeginInvoke(() => OpenJobs(n.Serial), System.Windows.Threading.DispatcherPriority.Input);
         };
         return row;

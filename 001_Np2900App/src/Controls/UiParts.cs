@@ -43,7 +43,7 @@ public static class UiParts
 
     /// <summary>A fact: a small caps key above its value. Right-aligned when
     /// <paramref name="right"/> is set.</summary>
-    public static StackPanel Fact(string label, string value, Color? valueColor, bool right = false)
+    public static StackPanel Fact(string label, string value, Color? valueColor = null, bool right = false)
     {
         // MaxWidth keeps a long value from widening the column it sits in; the wrapped text grows
         // downwards instead.

@@ -104,7 +104,7 @@ public partial class PrinterPage : UserControl
         UiParts.AddRow(PrinterRows, L10n.T("spec.serial"),
             printer.Bound ? printer.Serial : L10n.T("printer.unbound"), false, printer.Bound ? null : Grey);
         UiParts.AddRow(PrinterRows, L10n.T("spec.state"), UiParts.Short(L10n.T(state.TitleKey)), false, StateColor(state.Kind));
-        UiParts.AddRow(PrinterRows, L10n.T("spec.today"), L10n.F("printer.today.fmt", done, pages), link: true);
+        UiParts.AddRow(PrinterRows, L10n.T("spec.today"), L10n.F("printer.today.fmt", done, pages), last: true);
 
         UsbRows.Children.Clear();
         UiParts.AddRow(UsbRows, L10n.T("spec.winname"), printer.QueueName);
@@ -113,14 +113,14 @@ public partial class PrinterPage : UserControl
 
         Color? portColour = null;
         string port;
-        // Order matters: no cable means "–" whatever the job state; a live converting, uploading
+        // Order matters: no cable means "–" whatever the job state; a live rendering, sending
         // or printing job wins over busy; busy is taken from either the device look or the live
         // state key. Otherwise the port shows as free with the default colour.
         if (!connected)
         {
             port = "–"; portColour = Grey;
         }
-        else if (state.Live?.State is JobState.Converting or JobState.Uploading or JobState.Printing)
+        else if (state.Live?.State is JobState.Rendering or JobState.Sending or JobState.Printing)
         {
             port = L10n.T("spec.port.printing"); portColour = Palette.Purple;
         }
@@ -130,15 +130,15 @@ public partial class PrinterPage : UserControl
         }
         else port = L10n.T("spec.port.free");
         UiParts.AddRow(UsbRows, L10n.T("spec.port"), port, false, portColour);
-        UiParts.AddRow(UsbRows, L10n.T("spec.waiting"), waiting.ToString(L10n.Culture), link: true);
+        UiParts.AddRow(UsbRows, L10n.T("spec.waiting"), waiting.ToString(L10n.Culture), last: true);
     }
 
     private static Color? StateColor(HeroKind k) => k switch
     {
-        HeroKind.Done => Green,
-        HeroKind.Printing or HeroKind.Uploading => Palette.Deep,
-        HeroKind.Queued => Palette.Info,
-        HeroKind.Busy => Palette.AmberText,
+        HeroKind.Ready => Green,
+        HeroKind.Printing or HeroKind.Receiving => Palette.Deep,
+        HeroKind.Waiting => Palette.Info,
+        HeroKind.Attention => Palette.AmberText,
         HeroKind.Error => Palette.Bad,
         _ => Grey,
     };
@@ -355,10 +355,10 @@ public partial class PrinterPage : UserControl
 
     private static Color StateDot(HeroKind k) => k switch
     {
-        HeroKind.Done => Palette.Good,
-        HeroKind.Printing or HeroKind.Uploading => Palette.Purple,
-        HeroKind.Queued => Palette.Info,
-        HeroKind.Busy => Palette.Busy,
+        HeroKind.Ready => Palette.Good,
+        HeroKind.Printing or HeroKind.Receiving => Palette.Purple,
+        HeroKind.Waiting => Palette.Info,
+        HeroKind.Attention => Palette.Busy,
         HeroKind.Error => Palette.Bad,
         _ => Palette.Gray,
     };

@@ -214,7 +214,7 @@ public partial class SettingsPage : UserControl
     private void Reset_Click(object sender, RoutedEventArgs e)
     {
         var ok = AskWindow.Ask(Window.GetWindow(this), L10n.T("settings.reset"), L10n.T("settings.reset.confirm"),
-                                L10n.T("settings.reset"), L10n.T("dialog.cancel"), danger: false);
+                                L10n.T("settings.reset"), L10n.T("dialog.cancel"), destructive: false);
         if (ok is null)
         {
             return;

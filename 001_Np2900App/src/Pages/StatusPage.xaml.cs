@@ -98,7 +98,7 @@ public partial class StatusPage : UserControl
         // An empty serial counts as not connected without asking the service.
         var plugged = serial.Length > 0 && _app.Service.IsConnected(serial);
 
-        var live = ps.Live is { State: JobState.Printing or JobState.Ready or JobState.Held or JobState.Canceling } l ? l : null;
+        var live = ps.Live is { State: JobState.Printing or JobState.Sending or JobState.Held or JobState.Rendering } l ? l : null;
         // A stopped job is looked up only when nothing is live, so a running job always wins the
         // hero.
         var stopped = live == null && entry != null ? Stopped(entry) : null;
@@ -119,7 +119,7 @@ public partial class StatusPage : UserControl
         else if (live is { } && sub.Length > 0) sub += "  ·  " + live.Name;
         // The stopped job takes over the hero only when the printer otherwise looks idle. Any
         // other state keeps its own message.
-        if (stopped is { } && ps.Kind is HeroKind.Ready or HeroKind.SecondaryJob)
+        if (stopped is { } && ps.Kind is HeroKind.Ready or HeroKind.Offline)
         {
             mode  = HeroMode.Error;
             title = UiParts.Short(L10n.T(stopped.MessageKey));
@@ -133,9 +133,9 @@ public partial class StatusPage : UserControl
 
         // The picture leads; its link shows the live connection.
         Art.Set(mode, accent);
-        // The link animates only while the live job is printing or ready, not when it is held or
-        // canceling.
-        Art.SetLink(plugged, live is { State: JobState.Printing or JobState.Ready });
+        // The link animates only while the live job is printing or sending, not when it is held or
+        // rendering.
+        Art.SetLink(plugged, live is { State: JobState.Printing or JobState.Sending });
         Art.SetLinkTip(plugged ? L10n.T("usb.connected") : L10n.T("usb.notconnected"));
         Hero.Background = Palette.Brush(accent, 14);
         StateTitle.Text = title;
@@ -152,7 +152,7 @@ public partial class StatusPage : UserControl
             ProgressRow.Visibility = Visibility.Visible;
             var det = live.Pages > 0;
             SetBar(det ? (double)live.PagesPrinted / live.Pages : 0, !det, accent,
-                   moving: live.State is JobState.Printing or JobState.Ready);
+                   moving: live.State is JobState.Printing or JobState.Sending);
             PagesText.Text = det ? L10n.F("status.pages", live.PagesPrinted, live.Pages) : "";
             PagesText.Visibility = det ? Visibility.Visible : Visibility.Collapsed;
             // Re-enable Cancel only when the job changes, so the disable from a click survives
@@ -168,7 +168,7 @@ public partial class StatusPage : UserControl
 
         // The action row — scoped to the stopped job: Continue only while the printer is connected,
         // Dismiss always allowed.
-        if (stopped is { } && ps.Kind is HeroKind.Ready or HeroKind.SecondaryJob)
+        if (stopped is { } && ps.Kind is HeroKind.Ready or HeroKind.Offline)
         {
             _continueId = stopped.Id;
             ContinueBtn.Content = L10n.F("job.continue", stopped.PagesPrinted + 1);
@@ -193,7 +193,7 @@ public partial class StatusPage : UserControl
         // Take(1) limits this to the first job All() yields for this printer. An older interrupted
         // job is never offered, even if the first one doesn't qualify.
         var j = _app.Service.Jobs.All().Where(j => j.Printer == e.Number)
-            .Take(1).FirstOrDefault(j => j.State == JobState.Interrupted && j.CanContinue
+            .Take(1).FirstOrDefault(j => j.State == JobState.Failed && j.CanContinue
                 && j.MessageKey is "job.linklost" or "job.interrupted" or "job.stalled" or "job.heldtoolong");
         return j;
     }
@@ -215,14 +215,14 @@ public partial class StatusPage : UserControl
         var muted = Color.FromRgb(0x8A, 0x80, 0x8C);
         var look  = e.Serial.Length > 0 ? _app.Service.Look(e.Serial) : null;
         FactsRight.Children.Add(!plugged
-            ? UiParts.Fact(L10n.T("fact.usb"), L10n.T("usb.notconnected"), muted, word: true)
+            ? UiParts.Fact(L10n.T("fact.usb"), L10n.T("usb.notconnected"), muted, right: true)
             : look is { Busy: true }
-                ? UiParts.Fact(L10n.T("fact.usb"), L10n.T("usb.inuse"), Palette.Busy, word: true)
-                : UiParts.Fact(L10n.T("fact.usb"), L10n.T("usb.connected"), good, word: true));
+                ? UiParts.Fact(L10n.T("fact.usb"), L10n.T("usb.inuse"), Palette.Busy, right: true)
+                : UiParts.Fact(L10n.T("fact.usb"), L10n.T("usb.connected"), good, right: true));
 
         var today = _app.Service.Jobs.Today(e.Number);
         FactsRight.Children.Add(UiParts.Fact(L10n.T("fact.today"), L10n.F("printer.today.fmt", today.Item1, today.Item2),
-            word: true));
+            right: true));
     }
 
     /// <summary>The progress bar: a wash of the accent as the track, and a fill whose share lives in
@@ -346,6 +346,6 @@ public partial class StatusPage : UserControl
         Grid.SetColumn(right, 2);
         g.Children.Add(right);
 
-        return UiParts.Card(g, soft: true);
+        return UiParts.Card(g, mine: true);
     }
 }
