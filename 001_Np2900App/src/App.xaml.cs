@@ -167,8 +167,8 @@ public partial class App : Application
             if (active) _window.Activate();
         }
         finally { SelfActivating = false; }
+        // the pages are redrawn on every change, shown or not, so they are current already
         if (wasHidden) Updater?.OnWindowShown();
-        Redraw();
     }
 
     private void NotePlace()

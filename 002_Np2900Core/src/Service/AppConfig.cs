@@ -13,6 +13,9 @@ public sealed class AppConfig
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
     };
 
+    /// <summary>The print settings' factory values.</summary>
+    private static readonly RenderOptions Defaults = new();
+
     private string _path = AppPaths.ConfigFile;
 
     /// <summary>UI language code; empty follows Windows.</summary>
@@ -27,11 +30,11 @@ public sealed class AppConfig
     /// <summary>Show the window when a job needs a hand or fails.</summary>
     public bool ShowWindowOnError { get; set; }
 
-    public int Darkness { get; set; } = new RenderOptions().Darkness;
+    public int Darkness { get; set; } = Defaults.Darkness;
 
-    public bool FullBleedFit { get; set; } = new RenderOptions().FullBleedFit;
+    public bool FullBleedFit { get; set; } = Defaults.FullBleedFit;
 
-    public double FullBleedMarginMm { get; set; } = new RenderOptions().FullBleedMarginMm;
+    public double FullBleedMarginMm { get; set; } = Defaults.FullBleedMarginMm;
 
     [JsonIgnore]
     public RenderOptions RenderOptions => new()
@@ -71,9 +74,8 @@ public sealed class AppConfig
     /// <summary>Puts the print settings back to their factory values.</summary>
     public void ResetPrintSettings()
     {
-        var d = new RenderOptions();
-        Darkness = d.Darkness;
-        FullBleedFit = d.FullBleedFit;
-        FullBleedMarginMm = d.FullBleedMarginMm;
+        Darkness = Defaults.Darkness;
+        FullBleedFit = Defaults.FullBleedFit;
+        FullBleedMarginMm = Defaults.FullBleedMarginMm;
     }
 }
