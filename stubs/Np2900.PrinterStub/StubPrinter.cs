@@ -59,6 +59,12 @@ public sealed class StubPrinter
 
     public DateTime Now { get { lock (_gate) return _now; } }
 
+    /// <summary>Moves the printer's clock on, as time passing at the printer.</summary>
+    public void Pass(TimeSpan time)
+    {
+        lock (_gate) _now += time;
+    }
+
     /// <summary>Pages received, whole (parameters, raster and C0A4), in order.</summary>
     public IReadOnlyList<StubPage> Pages { get { lock (_gate) return _pages.ToList(); } }
 
@@ -123,10 +129,7 @@ public sealed class StubPrinter
             }
         }
 
-        public void Wait(TimeSpan time)
-        {
-            lock (p._gate) p._now += time;
-        }
+        public void Wait(TimeSpan time) => p.Pass(time);
 
         public DateTime Now => p.Now;
 

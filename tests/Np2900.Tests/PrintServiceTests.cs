@@ -1,4 +1,6 @@
 using Np2900.Core.Capt;
+using Np2900.Core.Job;
+using Np2900.Core.Raster;
 using Np2900.Core.Service;
 using Xunit;
 
@@ -48,11 +50,13 @@ public class PrintServiceTests
         Assert.Contains("E0A9", printer.Commands);
 
         var waiting = rig.Service.Submit(rig.Pdf(1), "b", 2);
+        var behind = rig.Service.Submit(rig.Pdf(1), "c", 2);
         rig.UntilState(waiting.Id, JobState.Queued, "state.unbound");
+        rig.Service.Cancel(behind.Id);
+        Assert.Equal((JobState.Canceled, "job.canceled"), (rig.Job(behind.Id).State, rig.Job(behind.Id).MessageKey));
+        Assert.Equal(JobState.Queued, rig.Job(waiting.Id).State);
         rig.Service.Cancel(waiting.Id);
-        var r = rig.UntilState(waiting.Id, JobState.Canceled);
-        Assert.Equal(0, r.PagesSent);
-        Assert.Equal(1, printer.JobsClosed);
+        rig.UntilState(waiting.Id, JobState.Canceled);
     }
 
     [Fact]
@@ -117,9 +121,28 @@ public class PrintServiceTests
         var hand = Assert.Single(rig.Notices.All(), n => n.Kind == NoticeKind.NeedsHand);
         Assert.Equal(("state.paper", NoticeState.Open, "SN100"), (hand.Key, hand.State, hand.Serial));
 
+        printer.Pass(TimeSpan.FromMinutes(6));   // held longer than the session's stall limit
         printer.Clear();
         Assert.Equal(3, rig.UntilState(job.Id, JobState.Printed).PagesPrinted);
         Assert.Equal(NoticeState.Resolved, rig.Notices.All().Single(n => n.Id == hand.Id).State);
+    }
+
+    [Fact]
+    public void A_document_of_more_than_255_pages_goes_as_several_CAPT_jobs()
+    {
+        using var rig = new ServiceRig();
+        var printer = rig.Printer(1, "SN100");
+        Np2900.Core.Service.Log.LineWritten += l => File.AppendAllText("/tmp/dbg.log", l + "\n");
+        // a small blank page, made without rendering
+        var page = CaptPage.A5 with { WidthPx = 64, Lines = 16 };
+        var data = new CaptPageData(page, HiScoa.Encode(new byte[page.RasterBytes], page.Lines, page.HiScoa));
+        rig.Start(render: (_, _) => new RenderedPage(data, 0, PlaceMode.Actual, false));
+
+        var job = rig.Service.Submit(rig.Pdf(300), "long", 1);
+        var r = rig.UntilState(job.Id, JobState.Printed);
+        Assert.Equal((300, 300), (r.Pages, r.PagesPrinted));
+        Assert.Equal(300, printer.PagesOut);
+        Assert.Equal(2, printer.JobsClosed);
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using Np2900.Core.Capt;
+using Np2900.Core.Job;
+using Np2900.Core.Render;
 using Np2900.Core.Service;
 using Np2900.PrinterStub;
 
@@ -24,7 +26,7 @@ internal sealed class ServiceRig : IDisposable
     public string Incoming => Path.Combine(Dir, "incoming");
     public string Done => Path.Combine(Dir, "done");
 
-    public ServiceRig Start()
+    public ServiceRig Start(Func<PdfiumDocument, int, RenderedPage>? render = null)
     {
         Service = new PrintService(new AppConfig(), Book, Jobs, Notices, Ports, Incoming, Done, listenPipes: false)
         {
@@ -35,6 +37,7 @@ internal sealed class ServiceRig : IDisposable
                 StatusInterval = TimeSpan.FromMilliseconds(1),
                 ReplyTimeout = TimeSpan.FromMilliseconds(100),
             },
+            RenderOverride = render,
         };
         Service.Start(watchUsb: false);
         Service.TickUsb();

@@ -387,6 +387,8 @@ public sealed class CaptSession
                 _link.Wait(PollInterval);
                 continue;
             }
+            // the movement watchdog does not count the time held
+            if (heldSince is { } held) lastMove += _link.Now - held;
             heldSince = null;
 
             int compl = st.Completed;

@@ -23,6 +23,9 @@ public sealed class PrintJob
   private readonly PageRenderer _renderer;
   private readonly Action<string> _log;
 
+  /// <summary>Pages one CAPT job carries at most</summary>
+  private const int MaxJobPages = 255;
+
   public PrintJob(ICaptLink link, PageRenderer renderer, Action<string> log)
   {
     _link = link;
@@ -57,10 +60,14 @@ public sealed class PrintJob
     {
       var pages = doc.PageCount;
       var otherSize = false;
-
-      CaptPageData GetPage(int i)
+      if (pages == 0)
       {
-        var index = startAt + i;
+        return new PrintJobResult(CaptOutcome.Failed, CaptFailure.PageUnavailable, 0, startAt, false, true, 0xFF,
+          "the document has no pages");
+      }
+
+      CaptPageData GetPage(int index)
+      {
         try
         {
           var page = Render?.Invoke(doc, index) ?? _renderer.Render(doc, index);
@@ -73,9 +80,18 @@ public sealed class PrintJob
         }
       }
 
-      var session = SessionFactory(_link, _log);
-      var r = session.Print(pages - startAt, GetPage, new WholeDocument(progress, startAt, pages), ct);
-      return new PrintJobResult(r.Outcome, r.Failure, pages, startAt + r.PagesDone, otherSize,
+      // a CAPT job carries at most 255 pages: a longer document goes as several, one after another
+      var first = startAt;
+      CaptResult r;
+      do
+      {
+        var at = first;
+        var session = SessionFactory(_link, _log);
+        r = session.Print(Math.Min(MaxJobPages, pages - at), i => GetPage(at + i), new WholeDocument(progress, at, pages), ct);
+        first += r.PagesDone;
+      } while (r.Outcome == CaptOutcome.Printed && first < pages);
+
+      return new PrintJobResult(r.Outcome, r.Failure, pages, first, otherSize,
         r.Failure == CaptFailure.PageUnavailable, r.ServiceUnit, r.Detail);
     }
   }

@@ -408,6 +408,7 @@ public sealed class PrintService : IDisposable
         private readonly Task _loop;
         private readonly ConcurrentDictionary<string, CancellationTokenSource> _cancels = new();
         private readonly SemaphoreSlim _wake = new(0);
+        private volatile string? _current;   // the job Run is on
 
         public Worker(PrintService s, int number)
         {
@@ -429,6 +430,9 @@ public sealed class PrintService : IDisposable
         {
             if (_cancels.TryGetValue(jobId, out var cts))
                 cts.Cancel();
+            // A job not started yet ends now; the running one ends through its token.
+            if (jobId != _current && _s.Jobs.Get(jobId) is { IsTerminal: false } r)
+                Finish(r, JobState.Canceled, "job.canceled", "canceled before it started");
             _wake.Release();
         }
 
@@ -466,12 +470,14 @@ public sealed class PrintService : IDisposable
                     // GetOrAdd covers a job queued without an entry, such as one whose source was
                     // removed after a run; cancel then still has a source to reach.
                     var ct = _cancels.GetOrAdd(id, _ => new CancellationTokenSource()).Token;
+                    _current = id;
                     try { Run(r, ct); }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
                         Log.Error($"job {id}: unexpected", ex);
                         Finish(r, JobState.Failed, "job.failed", ex.Message);
                     }
+                    _current = null;
                     _cancels.TryRemove(id, out _);
                 }
 

@@ -184,15 +184,14 @@ public sealed partial class PrinterBook
     /// <summary>Writes the table through a temporary file moved over it, so a crash leaves the old one.</summary>
     void Save()
     {
-        string json;
+        // Written and moved under the lock, so two saves never share the temporary file.
         lock (_gate)
         {
-            json = JsonSerializer.Serialize(_entries, Opts);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
+            var tmp = _path + ".tmp";
+            File.WriteAllText(tmp, JsonSerializer.Serialize(_entries, Opts));
+            File.Move(tmp, _path, true);
         }
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
-        var tmp = _path + ".tmp";
-        File.WriteAllText(tmp, json);
-        File.Move(tmp, _path, true);
         Changed?.Invoke();
     }
 
