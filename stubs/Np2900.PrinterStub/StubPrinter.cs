@@ -1,15 +1,21 @@
-// A stand-in for one NP2900 printer on its USB cable. It answers the CAPT packets of
-// CaptPackets the way a printer does, so that a CaptSession runs a job to its end: it decodes
-// the pages sent to it, prints the fired ones one after another (each takes a few status
-// reads), and closes the job after the last page and E0A9. It keeps what it received for the
-// tests to read. Its clock is its own: Wait moves it on without sleeping.
+// A stand-in for one NP2900 printer on its USB cable. It reads the CAPT packets by the
+// protocol's own numbers (the command word and the length, little-endian, ahead of the payload)
+// and answers them the way a printer does, so that a CaptSession runs a job to its end: it
+// decodes each page sent to it into its raster (HiScoaDecoder), prints the fired ones one after
+// another (each takes a few status reads), and closes the job after the last page and E0A9. A
+// cleared jam drops the job until the host re-initializes it and sends the pages again. It keeps
+// what it printed for the tests to read. Its clock is its own: Wait moves it on without sleeping.
 using System.Buffers.Binary;
 using Np2900.Core.Capt;
 
 namespace Np2900.PrinterStub;
 
-/// <summary>One page as the printer received it.</summary>
-public sealed record StubPage(int LineSize, int Lines, int PaperWidthPx, int PaperHeightPx, byte[] Compressed);
+/// <summary>One page as the printer decoded it: its 1-bit raster of Lines x LineSize bytes.</summary>
+public sealed record StubPage(int LineSize, int Lines, int PaperWidthPx, int PaperHeightPx, byte[] Raster)
+{
+    /// <summary>Whether the dot at (x, y) of the printable area is black.</summary>
+    public bool Dot(int x, int y) => (Raster[y * LineSize + x / 8] & (0x80 >> (x % 8))) != 0;
+}
 
 public sealed class StubPrinter
 {
@@ -31,7 +37,8 @@ public sealed class StubPrinter
     private byte _seq;
     private ushort _jobCounter;
     private ushort _decoding;
-    private ushort _completed;
+    private ushort _completed;         // pages out since the job was (re-)initialized
+    private int _base;                 // pages of the job out before that
     private int _pagesInJob;
     private int _headReads;
     private int _decodedInJob;         // pages decoded in the open job, fired or not
@@ -39,7 +46,7 @@ public sealed class StubPrinter
     private bool _news;
 
     // the page being received
-    private (int LineSize, int Lines, int W, int H)? _params;
+    private (int LineSize, int Lines, int W, int H, int[] Offsets)? _params;
     private MemoryStream? _raster;
 
     // what a test raised
@@ -65,7 +72,7 @@ public sealed class StubPrinter
         lock (_gate) _now += time;
     }
 
-    /// <summary>Pages received, whole (parameters, raster and C0A4), in order.</summary>
+    /// <summary>Pages received and decoded, whole (parameters, raster and C0A4), in order.</summary>
     public IReadOnlyList<StubPage> Pages { get { lock (_gate) return _pages.ToList(); } }
 
     /// <summary>The command words of every packet received, in order.</summary>
@@ -81,8 +88,8 @@ public sealed class StubPrinter
     public int JobsClosed { get; private set; }
 
     /// <summary>Raises a condition now (<paramref name="atPage"/> 0), or when page
-    /// <paramref name="atPage"/> of a job (1-based) reaches the body. PaperOut, Jam, CoverOpen or
-    /// ServiceError, with the failing unit for the last.</summary>
+    /// <paramref name="atPage"/> of a job (1-based) reaches the body. PaperOut, Jam, CoverOpen,
+    /// NoCartridge or ServiceError, with the failing unit for the last.</summary>
     public void Raise(CaptCondition condition, int atPage = 0, byte unit = 0)
     {
         lock (_gate)
@@ -92,9 +99,24 @@ public sealed class StubPrinter
         }
     }
 
+    /// <summary>The condition is seen to. A cleared jam takes the jammed sheet out, and the
+    /// printer drops the job, the pages not out and its close with it: gate 10 until the host
+    /// re-initializes it.</summary>
     public void Clear()
     {
-        lock (_gate) { _fault = null; _faultAt = null; _news = true; }
+        lock (_gate)
+        {
+            if (_fault == CaptCondition.Jam && _jobOpen)
+            {
+                _printing.Clear();
+                _headReads = 0;
+                _closing = false;
+                _gateByte = 0x10;
+            }
+            _fault = null;
+            _faultAt = null;
+            _news = true;
+        }
     }
 
     /// <summary>The cable is pulled when page <paramref name="atPage"/> of a job reaches the body.</summary>
@@ -146,22 +168,26 @@ public sealed class StubPrinter
     {
         lock (_gate)
         {
-            ushort cmd = CaptPackets.Command(packet);
-            _commands.Add(CaptPackets.Name(packet));
-            var payload = packet.AsSpan(CaptPackets.HeaderSize);
+            if (packet.Length < 4 || BinaryPrimitives.ReadUInt16LittleEndian(packet.AsSpan(2)) != packet.Length)
+                throw new InvalidDataException($"a packet of {packet.Length} B whose length field does not say so");
+            ushort cmd = BinaryPrimitives.ReadUInt16LittleEndian(packet);
+            _commands.Add(cmd.ToString("X4"));
+            var payload = packet.AsSpan(4);
             switch (cmd)
             {
-                case CaptPackets.PageParamsCommand:
-                    _params = (I16(payload, 0), I16(payload, 1), I16(payload, 2), I16(payload, 3));
+                case 0xD0A0:        // page parameters: line size, lines, paper size, HiScoa offsets
+                    _params = (I16(payload, 0), I16(payload, 1), I16(payload, 2), I16(payload, 3),
+                        [I16(payload, 4), I16(payload, 5), I16(payload, 6), I16(payload, 7), I16(payload, 8)]);
                     _raster = new MemoryStream();
                     return;
-                case CaptPackets.RasterCommand:
+                case 0xC0A0:        // a frame of the page's compressed raster
                     _raster?.Write(payload);
                     return;
-                case 0xC0A4:
+                case 0xC0A4:        // the page is whole: into page memory
                     if (_params is { } pp && _raster is not null)
                     {
-                        _pages.Add(new StubPage(pp.LineSize, pp.Lines, pp.W, pp.H, _raster.ToArray()));
+                        var raster = HiScoaDecoder.Decode(_raster.ToArray(), pp.LineSize, pp.Lines, pp.Offsets);
+                        _pages.Add(new StubPage(pp.LineSize, pp.Lines, pp.W, pp.H, raster));
                         _decoding++;
                         _decodedInJob++;
                         _news = true;
@@ -196,23 +222,36 @@ public sealed class StubPrinter
                         _seq++;
                         _pagesInJob = BinaryPrimitives.ReadUInt16LittleEndian(payload);
                         _completed = 0;
+                        _base = 0;
                         _decodedInJob = 0;
                         _firedInJob = 0;
                         _printing.Clear();
                     }
                     break;
-                case CaptPackets.FireCommand:
+                case 0xE0A5:
+                    // the last step of a re-initialization: a dropped job takes pages again,
+                    // counting them from where it stood
+                    if (_jobOpen && _gateByte == 0x10)
+                    {
+                        _gateByte = 0;
+                        _base += _completed;
+                        _completed = 0;
+                        _decodedInJob = 0;
+                        _firedInJob = 0;
+                    }
+                    break;
+                case 0xE0A7:        // fire: print the next decoded page
                     if (_jobOpen && _firedInJob < _decodedInJob)
                     {
                         _firedInJob++;
-                        _printing.Enqueue(_completed + _printing.Count + 1);
+                        _printing.Enqueue(_base + _completed + _printing.Count + 1);
                     }
                     break;
                 case 0xE0A9:
                     if (_jobOpen) _closing = true;
                     break;
             }
-            Reply(Answer(cmd, CaptPackets.HeaderSize, _ => { }));
+            Reply(Answer(cmd, 4, _ => { }));
         }
     }
 
@@ -220,9 +259,13 @@ public sealed class StubPrinter
 
     private void Reply(byte[] r) => _replies.Enqueue(r);
 
+    /// <summary>A reply of <paramref name="length"/> bytes: the command word and the length, then
+    /// the payload <paramref name="fill"/> writes.</summary>
     private static byte[] Answer(ushort cmd, int length, Action<byte[]> fill)
     {
-        var r = CaptPackets.Packet(cmd, new byte[length - CaptPackets.HeaderSize]);
+        var r = new byte[length];
+        BinaryPrimitives.WriteUInt16LittleEndian(r, cmd);
+        BinaryPrimitives.WriteUInt16LittleEndian(r.AsSpan(2), (ushort)length);
         fill(r);
         return r;
     }
@@ -236,7 +279,10 @@ public sealed class StubPrinter
         var s = r.AsSpan();
         s[4] = _gateByte;
         s[6] = (byte)(_fault == CaptCondition.ServiceError ? 0x08 : 0x00);
-        ushort s3 = (ushort)((_fault == CaptCondition.Jam ? 0x100 : 0) | (_fault == CaptCondition.CoverOpen ? 0x4000 : 0));
+        ushort s3 = (ushort)((_fault == CaptCondition.Jam ? 0x100 : 0) | (_fault == CaptCondition.CoverOpen ? 0x4000 : 0)
+            | (_fault == CaptCondition.NoCartridge ? 0x2000 : 0));
+        // a jammed sheet stands between the laser scanner and the fuser
+        BinaryPrimitives.WriteUInt16LittleEndian(s[14..], (ushort)(_fault == CaptCondition.Jam ? 0x180 : 0));
         BinaryPrimitives.WriteUInt16LittleEndian(s[16..], s3);
         BinaryPrimitives.WriteUInt16LittleEndian(s[18..], _decoding);
         BinaryPrimitives.WriteUInt16LittleEndian(s[20..], (ushort)_printing.Count);
@@ -247,7 +293,7 @@ public sealed class StubPrinter
         BinaryPrimitives.WriteUInt16LittleEndian(s[32..], _jobCounter);
         s[34] = 0x01;
         s[44] = (byte)(_jobOpen ? _pagesInJob : 0);
-        BinaryPrimitives.WriteUInt16LittleEndian(s[48..], _completed);
+        BinaryPrimitives.WriteUInt16LittleEndian(s[48..], (ushort)(_base + _completed));
         return r;
     }
 

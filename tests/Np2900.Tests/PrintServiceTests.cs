@@ -23,13 +23,15 @@ public class PrintServiceTests
         Assert.Equal(2, r.PagesPrinted);
         Assert.Equal("job.printed", r.MessageKey);
         Assert.True(File.Exists(r.File));
-        Assert.Contains(rig.Notices.All(), n => n.Kind == NoticeKind.Printed && n.JobId == job.Id);
+        Assert.Equal(job.Id, rig.UntilNotice(NoticeKind.Printed).JobId);
         Assert.Equal(2, printer.Pages.Count);
-        Assert.All(printer.Pages, p =>
+        var a4 = CaptPage.A4;
+        for (int i = 0; i < 2; i++)
         {
-            var a4 = CaptPage.A4;
+            var p = printer.Pages[i];
             Assert.Equal((a4.LineSize, a4.Lines, a4.PaperWidthPx, a4.PaperHeightPx), (p.LineSize, p.Lines, p.PaperWidthPx, p.PaperHeightPx));
-        });
+            Assert.Null(TestPdf.BoxDifference(p.Dot, a4, 841.89, ServiceRig.Box(i)));
+        }
         Assert.Equal(2, printer.PagesOut);
         Assert.False(printer.JobOpen);
     }
@@ -71,7 +73,7 @@ public class PrintServiceTests
         var r = rig.UntilState(job.Id, JobState.Failed, "job.linklost");
         Assert.Equal(2, r.PagesPrinted);
         Assert.True(r.CanContinue);
-        var failure = Assert.Single(rig.Notices.All(), n => n.Kind == NoticeKind.Failed);
+        var failure = rig.UntilNotice(NoticeKind.Failed);
         Assert.True(failure.Partial);
         Assert.DoesNotContain("SN100", rig.Ports.Connected());
 
@@ -100,31 +102,35 @@ public class PrintServiceTests
 
         var job = rig.Service.Submit(rig.Pdf(1), "one", 1);
         rig.UntilState(job.Id, JobState.Failed, "job.service.laser");
-        Assert.Equal(NoticeState.Open, rig.Notices.All().Single(n => n.Kind == NoticeKind.Failed).State);
+        Assert.Equal(NoticeState.Open, rig.UntilNotice(NoticeKind.Failed).State);
 
         rig.Service.Dismiss(job.Id);
         Assert.Equal("job.dismissed", rig.Job(job.Id).MessageKey);
         Assert.Equal(NoticeState.Resolved, rig.Notices.All().Single(n => n.Kind == NoticeKind.Failed).State);
     }
 
-    [Fact]
-    public void Paper_out_holds_the_job_with_a_notice_until_it_is_cleared()
+    [Theory]
+    [InlineData(CaptCondition.PaperOut, "state.paper")]
+    [InlineData(CaptCondition.Jam, "state.jam")]
+    [InlineData(CaptCondition.CoverOpen, "state.door")]
+    [InlineData(CaptCondition.NoCartridge, "state.toner")]
+    public void A_condition_holds_the_job_with_a_notice_until_it_is_cleared(CaptCondition condition, string key)
     {
         using var rig = new ServiceRig();
         var printer = rig.Printer(1, "SN100");
         rig.Start();
-        printer.Raise(CaptCondition.PaperOut, atPage: 2);
+        printer.Raise(condition, atPage: 7);   // every page fired by then
 
-        var job = rig.Service.Submit(rig.Pdf(3), "paper", 1);
-        var held = rig.UntilState(job.Id, JobState.Held, "state.paper");
-        Assert.Equal(1, held.PagesPrinted);
-        var hand = Assert.Single(rig.Notices.All(), n => n.Kind == NoticeKind.NeedsHand);
-        Assert.Equal(("state.paper", NoticeState.Open, "SN100"), (hand.Key, hand.State, hand.Serial));
+        var job = rig.Service.Submit(rig.Pdf(8), "held", 1);
+        Assert.Equal(6, rig.UntilState(job.Id, JobState.Held, key).PagesPrinted);
+        var hand = rig.UntilNotice(NoticeKind.NeedsHand, key);
+        Assert.Equal((NoticeState.Open, "SN100"), (hand.State, hand.Serial));
 
         printer.Pass(TimeSpan.FromMinutes(6));   // held longer than the session's stall limit
         printer.Clear();
-        Assert.Equal(3, rig.UntilState(job.Id, JobState.Printed).PagesPrinted);
-        Assert.Equal(NoticeState.Resolved, rig.Notices.All().Single(n => n.Id == hand.Id).State);
+        Assert.Equal(8, rig.UntilState(job.Id, JobState.Printed).PagesPrinted);
+        Assert.Equal(8, printer.PagesOut);
+        ServiceRig.Until(() => rig.Notices.All().Single(n => n.Id == hand.Id).State == NoticeState.Resolved, "the notice resolved");
     }
 
     [Fact]

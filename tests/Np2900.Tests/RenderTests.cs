@@ -2,6 +2,7 @@ using Np2900.Core.Capt;
 using Np2900.Core.Job;
 using Np2900.Core.Raster;
 using Np2900.Core.Render;
+using Np2900.Core.Service;
 using Xunit;
 
 namespace Np2900.Tests;
@@ -24,22 +25,8 @@ public class RenderTests
         var placed = PlacedPage.Place(doc.RenderGray(0, 600, false, null), CaptPage.A4, a4.Mode);
         var bits = PageHalftone.Bits(placed, new Tone(), Coarseness.Ladder[a4.Step]);
         var page = CaptPage.A4;
-        // the box in placed pixels
-        int Px(double pt) => (int)Math.Round(pt * 600 / 72);
-        int left = Px(100) - page.OriginXPx, right = Px(300) - page.OriginXPx;
-        int top = Px(841.89 - 450) - page.OriginYPx, bottom = Px(841.89 - 300) - page.OriginYPx;
-        int inside = 0;
-        for (int y = 0; y < page.Lines; y++)
-            for (int x = 0; x < page.WidthPx; x++)
-            {
-                bool dot = (bits[y * page.LineSize + x / 8] & (0x80 >> (x % 8))) != 0;
-                bool inBox = x > left + 2 && x < right - 2 && y > top + 2 && y < bottom - 2;
-                bool nearBox = x >= left - 2 && x <= right + 2 && y >= top - 2 && y <= bottom + 2;
-                if (inBox) Assert.True(dot, $"no dot at {x},{y} inside the box");
-                else if (!nearBox) Assert.False(dot, $"a dot at {x},{y} on white");
-                if (inBox) inside++;
-            }
-        Assert.True(inside > 1000);
+        Assert.Null(TestPdf.BoxDifference((x, y) => (bits[y * page.LineSize + x / 8] & (0x80 >> (x % 8))) != 0,
+            page, 841.89, (100, 300, 200, 150)));
 
         var odd = renderer.Render(doc, 1);
         Assert.True(odd.OtherSize);
@@ -47,9 +34,21 @@ public class RenderTests
     }
 
     [Fact]
-    public void A_file_that_is_no_PDF_raises_PDFiums_error()
+    public void A_file_that_is_no_PDF_and_a_PDF_with_no_pages_fail_the_job_as_a_render_failure()
     {
-        var ex = Assert.Throws<InvalidDataException>(() => new PdfiumDocument("not a pdf"u8.ToArray()));
-        Assert.Contains("not a PDF", ex.Message);
+        using var rig = new ServiceRig();
+        var printer = rig.Printer(1, "SN100");
+        rig.Start();
+        var text = Path.Combine(rig.Incoming, "notes.pdf");
+        File.WriteAllText(text, "not a pdf");
+        var empty = Path.Combine(rig.Incoming, "empty.pdf");
+        File.WriteAllBytes(empty, TestPdf.Make());
+
+        foreach (var file in new[] { text, empty })
+        {
+            var job = rig.Service.Submit(file, Path.GetFileName(file), 1);
+            Assert.Equal(0, rig.UntilState(job.Id, JobState.Failed, "job.render").PagesSent);
+        }
+        Assert.Empty(printer.Commands);
     }
 }

@@ -58,8 +58,18 @@ internal sealed class ServiceRig : IDisposable
         var (w, h) = a4 ? (595.28, 841.89) : (419.53, 595.28);
         var path = Path.Combine(Incoming, $"{name}-{Guid.NewGuid():N}.pdf");
         File.WriteAllBytes(path, TestPdf.Make(Enumerable.Range(0, pages)
-            .Select(i => (w, h, ((double, double, double, double)?)(50, 50 + 10 * i, 100, 100))).ToArray()));
+            .Select(i => (w, h, ((double, double, double, double)?)Box(i))).ToArray()));
         return path;
+    }
+
+    /// <summary>The box on page <paramref name="i"/> of <see cref="Pdf"/>, in points.</summary>
+    public static (double X, double Y, double W, double H) Box(int i) => (50, 50 + 10 * i, 100, 100);
+
+    /// <summary>Waits until a notice of this kind and key is there, and returns it.</summary>
+    public Notice UntilNotice(NoticeKind kind, string key = "")
+    {
+        Until(() => Notices.All().Any(n => n.Kind == kind && (key.Length == 0 || n.Key == key)), $"a {kind} notice {key}");
+        return Notices.All().First(n => n.Kind == kind && (key.Length == 0 || n.Key == key));
     }
 
     public JobRecord Job(string id) => Jobs.Get(id)!;
@@ -75,10 +85,17 @@ internal sealed class ServiceRig : IDisposable
         }
     }
 
+    /// <summary>Waits until the job is in this state (with this state or message key), failing at
+    /// once when it ends in another.</summary>
     public JobRecord UntilState(string id, JobState state, string key = "")
     {
-        Until(() => Job(id).State == state && (key.Length == 0 || Job(id).StateKey == key || Job(id).MessageKey == key),
-            $"{state} {key} (is {Job(id).State} {Job(id).StateKey} {Job(id).MessageKey})");
+        Until(() =>
+        {
+            var j = Job(id);
+            if (j.IsTerminal && j.State != state)
+                throw new InvalidOperationException($"the job ended {j.State} {j.MessageKey} ({j.Message}), not {state} {key}");
+            return j.State == state && (key.Length == 0 || j.StateKey == key || j.MessageKey == key);
+        }, $"{state} {key}");
         return Job(id);
     }
 

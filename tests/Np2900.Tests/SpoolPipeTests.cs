@@ -32,6 +32,7 @@ public class SpoolPipeTests
         Assert.StartsWith("p3-", Path.GetFileName(file));
         Assert.EndsWith(".pdf", file);
         Assert.Equal(bytes, File.ReadAllBytes(file));
-        Assert.Equal([file], Directory.GetFiles(dir));
+        // the empty connection is handled on its own: its .part goes when it is seen to be empty
+        ServiceRig.Until(() => Directory.GetFiles(dir).SequenceEqual([file]), "only the document in incoming/");
     }
 }
