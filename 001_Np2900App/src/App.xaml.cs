@@ -30,6 +30,8 @@ public partial class App : Application
     /// <summary>The app brought the window up by itself and nobody has touched it since.</summary>
     private bool _shownByApp;
     private readonly Dictionary<string, (JobState, string)> _lastSeen = new();
+    /// <summary>The new printers the app last asked the user to choose between.</summary>
+    private string _askedAbout = "";
 
     public AppConfig Config { get; private set; } = null!;
     public PrintService Service { get; private set; } = null!;
@@ -98,7 +100,7 @@ public partial class App : Application
         Bell.Watching = sn => _window?.Watching(sn) ?? false;
         Service.JobChanged += r => Dispatcher.BeginInvoke(() => OnJob(r));
         Service.PrintersChanged += () => Dispatcher.BeginInvoke(Redraw);
-        Service.BindingNeeded += _ => Dispatcher.BeginInvoke(() => { Show(active: true); _window?.ShowPrinterTab(); });
+        Service.BindingNeeded += serials => Dispatcher.BeginInvoke(() => AskWhich(serials));
         Bell.Changed += () => Dispatcher.BeginInvoke(() => _window?.ShowBell());
 
         Updater = new SelfUpdater(this);
@@ -169,6 +171,17 @@ public partial class App : Application
         finally { SelfActivating = false; }
         // the pages are redrawn on every change, shown or not, so they are current already
         if (wasHidden) Updater?.OnWindowShown();
+    }
+
+    /// <summary>Brings up the Printer tab to ask which new printer is which, once for each new
+    /// set of printers; the USB watch raises the question on every tick until it is answered.</summary>
+    private void AskWhich(IReadOnlyList<string> serials)
+    {
+        var set = string.Join(",", serials.Order(StringComparer.OrdinalIgnoreCase));
+        if (set == _askedAbout) return;
+        _askedAbout = set;
+        Show(active: true);
+        _window?.ShowPrinterTab();
     }
 
     private void NotePlace()
@@ -301,7 +314,13 @@ public partial class App : Application
     public bool IsPrinting(int number) => Service.Jobs.Unfinished().Any(j => j.Printer == number
         && j.State is JobState.Rendering or JobState.Sending or JobState.Printing or JobState.Held);
 
-    public Task<int> AddPrinterAsync(string serial) => RunSetupAsync("--add-printer " + serial);
+    public async Task<int> AddPrinterAsync(string serial)
+    {
+        int code = await RunSetupAsync("--add-printer " + serial);
+        // the new queue carries the serial: its new-printer notice is answered
+        if (Book.BySerial(serial) is not null) Bell.NewPrinterHandled(serial);
+        return code;
+    }
 
     public Task<int> RemoveAsync(int number) => RunSetupAsync("--remove-printer " + number);
 
