@@ -37,7 +37,7 @@ public class PrintServiceTests
     }
 
     [Fact]
-    public void Cancel_while_printing_closes_the_job_and_cancel_while_waiting_sends_nothing()
+    public void Cancel_while_printing_closes_the_job_and_a_job_not_started_yet_ends_at_once()
     {
         using var rig = new ServiceRig();
         var printer = rig.Printer(1, "SN100");
