@@ -68,8 +68,10 @@ internal sealed class ServiceRig : IDisposable
     /// <summary>Waits until a notice of this kind and key is there, and returns it.</summary>
     public Notice UntilNotice(NoticeKind kind, string key = "")
     {
-        Until(() => Notices.All().Any(n => n.Kind == kind && (key.Length == 0 || n.Key == key)), $"a {kind} notice {key}");
-        return Notices.All().First(n => n.Kind == kind && (key.Length == 0 || n.Key == key));
+        Notice? found = null;
+        Until(() => (found = Notices.All().FirstOrDefault(n => n.Kind == kind && (key.Length == 0 || n.Key == key))) != null,
+            $"a {kind} notice {key}");
+        return found!;
     }
 
     public JobRecord Job(string id) => Jobs.Get(id)!;

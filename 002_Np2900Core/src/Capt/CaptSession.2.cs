@@ -42,6 +42,9 @@ public sealed class CaptSession
     private bool _settleArmed = true;      // re-armed when the printer clears a fault
     private byte _serviceUnit = 0xFF;
 
+    /// <summary>Pages one job carries at most: the count goes out in the job header.</summary>
+    public const int MaxPages = 255;
+
     public TimeSpan ReplyTimeout { get; init; } = TimeSpan.FromSeconds(5);
     public TimeSpan PollInterval { get; init; } = TimeSpan.FromMilliseconds(150);
     public TimeSpan StatusInterval { get; init; } = TimeSpan.FromSeconds(1);
@@ -174,7 +177,7 @@ public sealed class CaptSession
     {
         // The 1..255 range matches the page count going out in the job header; pages outside it
         // throw before anything is sent.
-        if (pages < 1 || pages > 255)
+        if (pages < 1 || pages > MaxPages)
             throw new ArgumentOutOfRangeException(nameof(pages), "a CAPT job carries 1..255 pages");
         _pages = pages;
         try

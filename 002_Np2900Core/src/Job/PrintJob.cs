@@ -23,9 +23,6 @@ public sealed class PrintJob
   private readonly PageRenderer _renderer;
   private readonly Action<string> _log;
 
-  /// <summary>Pages one CAPT job carries at most</summary>
-  private const int MaxJobPages = 255;
-
   public PrintJob(ICaptLink link, PageRenderer renderer, Action<string> log)
   {
     _link = link;
@@ -80,14 +77,14 @@ public sealed class PrintJob
         }
       }
 
-      // a CAPT job carries at most 255 pages: a longer document goes as several, one after another
+      // a CAPT job carries at most CaptSession.MaxPages pages: a longer document goes as several, one after another
       var first = startAt;
       CaptResult r;
       do
       {
         var at = first;
         var session = SessionFactory(_link, _log);
-        r = session.Print(Math.Min(MaxJobPages, pages - at), i => GetPage(at + i), new WholeDocument(progress, at, pages), ct);
+        r = session.Print(Math.Min(CaptSession.MaxPages, pages - at), i => GetPage(at + i), new WholeDocument(progress, at, pages), ct);
         first += r.PagesDone;
       } while (r.Outcome == CaptOutcome.Printed && first < pages);
 
