@@ -138,7 +138,6 @@ public class PrintServiceTests
     {
         using var rig = new ServiceRig();
         var printer = rig.Printer(1, "SN100");
-        Np2900.Core.Service.Log.LineWritten += l => File.AppendAllText("/tmp/dbg.log", l + "\n");
         // a small blank page, made without rendering
         var page = CaptPage.A5 with { WidthPx = 64, Lines = 16 };
         var data = new CaptPageData(page, HiScoa.Encode(new byte[page.RasterBytes], page.Lines, page.HiScoa));
@@ -178,6 +177,17 @@ public class PrintServiceTests
         printer.Busy = false;
         rig.UntilState(job.Id, JobState.Printed);
         Assert.Equal(3, printer.PagesOut);
+
+        rig.Ports.Printer("SN100").Plugged = false;
+        rig.Service.TickUsb();
+        job = rig.Service.Submit(rig.Pdf(1), "closed", 1);
+        rig.UntilState(job.Id, JobState.Queued, "state.unplugged");
+        rig.Service.Dispose();   // the app closes while the job waits: the next start prints it
+        Assert.Equal(JobState.Queued, rig.Job(job.Id).State);
+        rig.Ports.Plug("SN100");
+        rig.Start();
+        rig.UntilState(job.Id, JobState.Printed);
+        Assert.Equal(4, printer.PagesOut);
     }
 
     [Fact]

@@ -537,7 +537,9 @@ public sealed class PrintService : IDisposable
                 }
                 if (ct.IsCancellationRequested)
                 {
-                    Finish(r, JobState.Canceled, "job.canceled", "canceled before it started");
+                    // The app closing leaves the job queued, where Recover finds it on the next start.
+                    if (!_stop.IsCancellationRequested)
+                        Finish(r, JobState.Canceled, "job.canceled", "canceled before it started");
                     return;
                 }
                 serial = e.Serial;
@@ -568,7 +570,7 @@ public sealed class PrintService : IDisposable
                     r.PrinterSerial = serial;
                 Set(r, JobState.Queued, wait);
                 // A cancel ends the delay early; the loop's top then sees the cancel and finishes
-                // the job as canceled.
+                // the job as canceled, or leaves it queued when the app closes.
                 try { Task.Delay(_s.WaitStep, ct).Wait(ct); }
                 catch (OperationCanceledException) { /* re-check cancellation at the loop's top */ }
             }

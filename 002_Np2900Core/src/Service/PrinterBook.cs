@@ -133,10 +133,10 @@ public sealed partial class PrinterBook
         lock (_gate)
         {
             // A serial may be carried by one entry only, so any other entry holding it is cleared
-            // before this one takes it. If the number is absent, those entries stay cleared anyway
-            // and nothing is saved.
-            foreach (var other in _entries.Where(e => e.Serial == s && e.Number != number)) other.Serial = "";
+            // before this one takes it. If the number is absent, nothing changes and nothing is
+            // saved.
             if (_entries.FirstOrDefault(e => e.Number == number) is not { } entry) return;
+            foreach (var other in _entries.Where(e => e.Serial == s && e.Number != number)) other.Serial = "";
             entry.Serial = s;
         }
         // ByNumber takes the lock again, so it runs outside the block above.
