@@ -343,7 +343,7 @@ public partial class App : Application
         {
             code = 5;
         }
-        catch (Win32Exception ex)
+        catch (Exception ex)   // any other failure to start it is logged and reported as failed
         {
             Log.Error("setup " + switches, ex);
             code = 1;

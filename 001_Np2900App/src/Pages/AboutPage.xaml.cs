@@ -47,12 +47,13 @@ public partial class AboutPage
         LogFrame.Visibility = _logShown ? Visibility.Visible : Visibility.Collapsed;
         if (_logShown)
         {
+            // Subscribe before the tail is read, so no line written in between is lost; live lines
+            // reach the box through the dispatcher, after the tail text below is loaded, and append
+            // to it rather than being overwritten by it.
+            Log.LineWritten += OnLine;
             var lines = Log.Tail(500);
             LogText.Text = string.Join(Environment.NewLine, lines) + Environment.NewLine;
             LogText.ScrollToEnd();
-            // Subscribe only after the tail text is loaded, so live lines append after the last
-            // 500 rather than being overwritten by them.
-            Log.LineWritten += OnLine;
         }
         else
         {
@@ -100,6 +101,7 @@ public partial class AboutPage
     /// Desktop: the thing a support reply asks for, with the installation around it.</summary>
     private void SaveLog_Click(object sender, RoutedEventArgs e)
     {
+        string? made = null;   // the zip this save created, deleted again if the save fails
         try
         {
             var name = $"LANTEBEX-NP2900-log-{DateTime.Now:yyyyMMdd-HHmm}.zip";
@@ -107,6 +109,7 @@ public partial class AboutPage
             // Create mode will not overwrite. A second save in the same minute gets the same name,
             // fails with an IOException, and is reported in the note.
             using var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create);
+            made = path;
             // a week back, not just the file being written: a support problem
             // is always reported on a machine a day after it happened
             var since = DateTime.Now.AddDays(-7);
@@ -155,6 +158,9 @@ public partial class AboutPage
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
+            // No partial zip is left on the Desktop, and a retry in the same minute gets the name.
+            if (made is not null)
+                try { File.Delete(made); } catch (Exception) { /* the note below tells of the failure */ }
             SaveNote.Text = L10n.F("about.log.failed", ex.Message);
             SaveNote.Foreground = Palette.Brush(Palette.Bad);
             SaveNote.Visibility = Visibility.Visible;

@@ -485,6 +485,8 @@ public partial class PrinterPage : UserControl
             L10n.T(last ? "printer.remove.unbind" : "printer.remove.yes"), L10n.T("dialog.cancel"), destructive: !last);
         if (yes is null) return;
         _busy = true;
+        // The card's buttons are rebuilt disabled, so none acts on the entry being removed.
+        Render();
         var rc = await _app.RemoveAsync(printer.Number);
         // _busy is cleared before rendering so the rebuilt buttons come back enabled.
         _busy = false;

@@ -130,12 +130,12 @@ public partial class SettingsPage : UserControl
         }
         finally
         {
-            // Cleared in finally so a throwing setup run does not leave both buttons disabled; the
-            // exception still propagates past the Render below.
+            // Cleared and rendered in finally so a throwing setup run does not leave both buttons
+            // disabled; the exception still propagates past the messages below.
             _busy = false;
+            Render();
         }
 
-        Render();
         // Exit code 5 is reported as declined, any other non-zero code as failed, and 0 shows
         // nothing.
         if (code == 5)

@@ -20,7 +20,6 @@ internal static class PrinterSetup
     const string RunValue = "LANTEBEX NP2900 Driver";
 
     const string InnerPrinter = "Microsoft Print To PDF";
-    const string QueueBaseName = "LANTEBEX NP2900";
 
     /// <summary>the comment every queue we create carries</summary>
     static string Comment => "LANTEBEX NP2900 - USB";
@@ -102,13 +101,13 @@ internal static class PrinterSetup
         var n = book.NextNumber();
         var q = AppPaths.QueueName(n);
         // never steal a queue that is not ours: close a gap with (2), (3) like Windows does
-        var k = n;
+        var k = 1;
         // A queue with our name but on another port belongs to something else; the loop tries
         // "(2)", "(3)", … after N until a name is free or already on our port.
         while (Winspool.PrinterExists(q) &&
                !string.Equals(Winspool.PortOf(q), AppPaths.PipePort(n), StringComparison.OrdinalIgnoreCase))
         {
-            q = $"{QueueBaseName} ({k + 1})";
+            q = $"{AppPaths.QueueName(n)} ({k + 1})";
             k++;
         }
         Ensure(n, q, log);
