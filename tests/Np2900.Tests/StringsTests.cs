@@ -28,8 +28,8 @@ public class StringsTests
     private static Dictionary<string, string> Read(string file)
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "001_Np2900App"))) dir = dir.Parent!;
-        return File.ReadAllLines(Path.Combine(dir.FullName, "001_Np2900App", "src", file))
+        while (!Directory.Exists(Path.Combine(dir.FullName, "Np2900.App"))) dir = dir.Parent!;
+        return File.ReadAllLines(Path.Combine(dir.FullName, "Np2900.App", "src", file))
             .Where(l => l.Length > 0 && l[0] is not (';' or '#'))
             .Select(l => l.Split('=', 2))
             .ToDictionary(p => p[0], p => p[1]);
