@@ -32,5 +32,5 @@ public sealed class StubPorts : IPrinterPorts
         return p.Open();
     }
 
-    public bool BusyWithAnotherPrinter(string serial) => _printers.TryGetValue(serial, out var p) && p.Busy;
+    public bool BusyWithAnotherProgram(string serial) => _printers.TryGetValue(serial, out var p) && p.Busy;
 }

@@ -84,20 +84,20 @@ public sealed class CaptSession
             int total = BinaryPrimitives.ReadUInt16LittleEndian(first.AsSpan(2));
             // The capacity takes the larger of the declared total and the first chunk, since a
             // first chunk may already run past a short declared length.
-            var reply16 = new List<byte>(Math.Max(total, first.Length));
-            reply16.AddRange(first);
-            while (reply16.Count < total)
+            var received = new List<byte>(Math.Max(total, first.Length));
+            received.AddRange(first);
+            while (received.Count < total)
             {
                 byte[]? more = _link.Receive(512, ReplyTimeout);
                 if (more == null)
                     throw new CaptLinkException(
-                        $"the reply to {CaptPackets.Name(packet)} stopped after {reply16.Count} of {total} B");
+                        $"the reply to {CaptPackets.Name(packet)} stopped after {received.Count} of {total} B");
                 if (more.Length == 0)
                     throw new CaptLinkException("empty transfer inside the reply to " + CaptPackets.Name(packet));
-                reply16.AddRange(more);
+                received.AddRange(more);
             }
 
-            byte[] whole = reply16.ToArray();
+            byte[] whole = received.ToArray();
             // A reply that is not the one asked for was left in the pipe by an earlier
             // exchange; skip it rather than let it sit one-off for every reply after.
             if (whole[0] == packet[0] && whole[1] == packet[1])
@@ -228,7 +228,7 @@ public sealed class CaptSession
         Statuses();
         var lastProgress = _link.Now;
         int recover = 0;
-        int ring = 0;
+        int polls = 0;
 
         // ---- wait for idle and dry, cancelling whatever the printer still holds
         while (true)
@@ -273,11 +273,11 @@ public sealed class CaptSession
             }
             // The first 20 waits poll every 300 ms; after that the loop backs off to
             // StatusInterval.
-            _link.Wait(ring < 20
+            _link.Wait(polls < 20
                 ? TimeSpan.FromMilliseconds(300)
                 : StatusInterval);
             Statuses();
-            ring++;
+            polls++;
         }
 
         // ---- declare the job
@@ -313,8 +313,8 @@ public sealed class CaptSession
             // a beat with bit 0 set, or a status gone stale, calls for a fresh read;
             // once the job is closing the status is read more often
             byte beat = Beat();
-            bool short_ = _finalized && (_st.IsIdle || jobEndSeen);
-            if ((beat & 0x01) != 0 || _link.Now - _lastStatus >= (short_ ? TimeSpan.FromMilliseconds(300) : StatusInterval))
+            bool closing = _finalized && (_st.IsIdle || jobEndSeen);
+            if ((beat & 0x01) != 0 || _link.Now - _lastStatus >= (closing ? TimeSpan.FromMilliseconds(300) : StatusInterval))
                 Statuses();
             CaptStatus st = _st;
             CaptCondition cond = st.Condition(_a0a1);
@@ -418,11 +418,9 @@ public sealed class CaptSession
                 lastMove = _link.Now;
             }
 
-            int fired = _fired;
-
             // Example: decoding base 10, Decoding 12 and one page fired gives 2 > 1, so page two
             // of the scope fires, but only if it was already sent.
-            if (!_finalized && st.Decoding - _decBase > fired && _fired < _sentInScope && st.Gate != 0x10)
+            if (!_finalized && st.Decoding - _decBase > _fired && _fired < _sentInScope && st.Gate != 0x10)
             {
                 _fired++;
                 Cmd(CaptPackets.Fire(_fired));
@@ -501,7 +499,7 @@ public sealed class CaptSession
         _inRing.Clear();
         var startedAt = _link.Now;
 
-        int ring = 0;
+        int polls = 0;
         while (true)
         {
             if (ct.IsCancellationRequested) return false;
@@ -525,10 +523,10 @@ public sealed class CaptSession
             if (_link.Now - startedAt > HoldLimit) return false;
             // The first 20 waits poll every 50 ms so the scope opens quickly; after that they poll
             // every 300 ms.
-            _link.Wait(ring < 20
+            _link.Wait(polls < 20
                 ? TimeSpan.FromMilliseconds(50)
                 : TimeSpan.FromMilliseconds(300));
-            ring++;
+            polls++;
         }
 
         // Fire decisions are measured against this base, because the decoding counter does not

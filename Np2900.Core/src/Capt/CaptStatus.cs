@@ -72,7 +72,7 @@ public sealed class CaptStatus
     {
         // Bit 0x40 of byte 6 in the A0A1 reply being clear reads as the tray out of paper; a reply
         // too short to carry it is ignored.
-        bool trayWasit = a0a1 is { Length: > 6 } && (a0a1[6] & 0x40) == 0;
+        bool trayEmpty = a0a1 is { Length: > 6 } && (a0a1[6] & 0x40) == 0;
         // Order matters: the first matching test wins, so service and jam readings take priority
         // over warming, cover or paper.
         if (IsService) return CaptCondition.ServiceError;
@@ -83,7 +83,7 @@ public sealed class CaptStatus
         if ((S3 & 0x4000) != 0 && S5 == 0x80) return CaptCondition.CoverOpen;
         if ((S3 & 0x2000) != 0) return CaptCondition.NoCartridge;
         if (S1 == 0x20 && Gate == 0x10) return CaptCondition.PaperReloaded;
-        if (trayWasit || PaperOutWait || (Gate == 0x02 && S1 == 0x4004)) return CaptCondition.PaperOut;
+        if (trayEmpty || PaperOutWait || (Gate == 0x02 && S1 == 0x4004)) return CaptCondition.PaperOut;
         if (Held == 1) return CaptCondition.Paused;
         if (S3 == 0x1000 && S4 == 0x57) return CaptCondition.Warming;
         if (Gate == 0x12 && S3 == 0x04 && S4 == 0x57) return CaptCondition.Cleaning;

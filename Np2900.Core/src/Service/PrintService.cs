@@ -549,7 +549,7 @@ public sealed class PrintService : IDisposable
                     wait = "state.unbound";  // never bound: wait for the user's choice
                 else if (!_s.IsConnected(serial))
                     wait = "state.unplugged";
-                else if (_s._ports.BusyWithAnotherPrinter(serial))
+                else if (_s._ports.BusyWithAnotherProgram(serial))
                     wait = "state.busy";
                 else
                 {
@@ -647,7 +647,7 @@ public sealed class PrintService : IDisposable
             }
             finally
             {
-                (link as IDisposable)?.Dispose();
+                link.Dispose();
             }
         }
 
@@ -686,7 +686,7 @@ public sealed class PrintService : IDisposable
             string serial = e.Serial;
 
             PrinterLook look;
-            if (_s._ports.BusyWithAnotherPrinter(serial))
+            if (_s._ports.BusyWithAnotherProgram(serial))
             {
                 look = new PrinterLook(serial, true, null, true, DateTime.Now);
             }

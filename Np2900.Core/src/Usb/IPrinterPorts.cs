@@ -10,5 +10,5 @@ public interface IPrinterPorts
     // Link to one printer.
     ICaptLink Open(string serial);
     // Whether another program holds this printer right now.
-    bool BusyWithAnotherPrinter(string serial);
+    bool BusyWithAnotherProgram(string serial);
 }
