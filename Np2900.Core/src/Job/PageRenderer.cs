@@ -40,7 +40,7 @@ public sealed class PageRenderer
     // unknown sizes go on A4: shrunk if they do not fit, otherwise centred
     var page = CaptPage.Match(w, h);
     var sheet = page ?? CaptPage.A4;
-    var gray = doc.RenderGray(index, 600, false, null);
+    var gray = doc.RenderGray(index, CaptPage.Dpi, false, null);
     var mode = page is null && (gray.Width > sheet.WidthPx || gray.Height > sheet.Lines)
       ? PlaceMode.Fit
       : PlaceMode.Actual;

@@ -1,3 +1,5 @@
+using Np2900.Core.Capt;
+
 namespace Np2900.Core.Raster;
 
 /// <summary>Looks at a rendered page before it is placed.</summary>
@@ -7,7 +9,7 @@ public static class PageAnalysis
   /// <paramref name="mm"/> millimetres, at 600 dpi, of any of its edges</summary>
   public static bool IsFullBleed(byte[] pixels, int w, int h, int stride, int mm)
   {
-    var band = (int)Math.Ceiling(mm * 600 / 25.4);
+    var band = (int)Math.Ceiling(mm * CaptPage.Dpi / 25.4);
     for (var y = 0; y < h; y++)
     {
       var row = pixels.AsSpan(y * stride, w);

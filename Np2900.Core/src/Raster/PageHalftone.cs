@@ -74,7 +74,7 @@ public static class PageHalftone
   /// 32&#215;32 blue-noise threshold</summary>
   private static void Dither1(byte[] gray, ReadOnlySpan<byte> curve, int y, Span<byte> outLine)
   {
-    var noise = BlueNoise.Table.Slice(y % 32 * 32, 32);
+    var noise = BlueNoise.Table.Slice(y % BlueNoise.Size * BlueNoise.Size, BlueNoise.Size);
     var x = 0;
     for (var xo = 0; xo < outLine.Length; xo++)
     {
@@ -82,7 +82,7 @@ public static class PageHalftone
       for (var k = 0; k < 8; k++)
       {
         var v = curve[gray[x]]; // 0 ink, 255 no dot
-        b = (b << 1) | (uint)(v <= noise[x % 32] ? 1 : 0);
+        b = (b << 1) | (uint)(v <= noise[x % BlueNoise.Size] ? 1 : 0);
         x++;
       }
 
@@ -119,7 +119,7 @@ public static class PageHalftone
     }
 
     var dn = c * n; // pixels per cell in this group
-    var noise = BlueNoise.Table.Slice(cellRow % 32 * 32, 32);
+    var noise = BlueNoise.Table.Slice(cellRow % BlueNoise.Size * BlueNoise.Size, BlueNoise.Size);
     for (var r = 0; r < n; r++)
     {
       var row = s.Rows[r];
@@ -150,7 +150,7 @@ public static class PageHalftone
           }
 
           var mean = sum[xs] / dn;
-          b = (b << 1) | (uint)(mean <= noise[xs % 32] ? 1 : 0);
+          b = (b << 1) | (uint)(mean <= noise[xs % BlueNoise.Size] ? 1 : 0);
           p++;
         }
 

@@ -40,7 +40,7 @@ public sealed class PlacedPage
     if (mode == PlaceMode.Fit)
     {
       // shrink into the paper with fitMarginMm margins, never enlarge
-      var m = fitMarginMm * 600.0 / 25.4;
+      var m = fitMarginMm * CaptPage.Dpi / 25.4;
       var fw = page.PaperWidthPx - 2 * m;
       var fh = page.PaperHeightPx - 2 * m;
       scale = Math.Min(1.0, Math.Min(fw / src.Width, fh / src.Height));

@@ -32,7 +32,7 @@ public static class StrokeWeight
     var further = Row(-2);
     var threshold = 51 * Math.Abs(d);
     var wp = tone.WhitePoint;
-    var noise = BlueNoise.Table.Slice(y % 32 * 32, 32);
+    var noise = BlueNoise.Table.Slice(y % BlueNoise.Size * BlueNoise.Size, BlueNoise.Size);
     if (d > 0)
     {
       if (src.IndexOfAnyInRange((byte)0, (byte)Ink) < 0 &&
@@ -44,7 +44,7 @@ public static class StrokeWeight
 
       for (var x = 0; x < w; x++)
       {
-        if (src[x] < wp || noise[x % 32] >= threshold)
+        if (src[x] < wp || noise[x % BlueNoise.Size] >= threshold)
         {
           continue;
         }
@@ -79,7 +79,7 @@ public static class StrokeWeight
         // erosion from the white side of an edge, along either axis
         var erode = (l >= wp && r <= Ink) || (r >= wp && l <= Ink && ll <= Ink) ||
                     (up >= wp && down <= Ink) || (down >= wp && up <= Ink && At(further, x) <= Ink);
-        if (erode && noise[x % 32] < threshold)
+        if (erode && noise[x % BlueNoise.Size] < threshold)
         {
           dst[x] = 255;
         }

@@ -13,7 +13,7 @@ public sealed class Tone
   /// <summary>Builds the curve: values at or above <paramref name="whitePoint"/>
   /// become white, the rest are stretched to the full range; darkness &gt; 0
   /// darkens, darkness &lt; 0 lightens</summary>
-  public Tone(int darkness = 0, int whitePoint = 247)
+  public Tone(int darkness = 0, int whitePoint = DefaultWhitePoint)
   {
     if (darkness is < -5 or > 5)
     {
@@ -34,8 +34,7 @@ public sealed class Tone
 
     if (darkness != 0)
     {
-      const double step = 0.16;
-      var exp = Math.Pow(2, darkness * step);
+      var exp = Math.Pow(2, darkness * DarknessStep);
       for (var v = 0; v < 256; v++)
       {
         _curve[v] = (byte)Math.Round(255 * Math.Pow(_curve[v] / 255.0, exp));
