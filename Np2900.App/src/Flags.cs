@@ -111,8 +111,8 @@ public static class Flags
         {
             // Even points lie on the outer radius and odd points on 0.38 of it, spaced 36 degrees
             // apart and starting straight up. For r = 5 the inner points sit at radius 1.9.
-            double a = -Math.PI / 2 + i * Math.PI / 5, rr2 = (i % 2 == 0) ? r : r * 0.38;
-            pts.Add(new Point(cx + rr2 * Math.Cos(a), cy + rr2 * Math.Sin(a)));
+            double a = -Math.PI / 2 + i * Math.PI / 5, radius = (i % 2 == 0) ? r : r * 0.38;
+            pts.Add(new Point(cx + radius * Math.Cos(a), cy + radius * Math.Sin(a)));
         }
         c.Children.Add(new System.Windows.Shapes.Polygon { Points = pts, Fill = fill });
     }

@@ -275,5 +275,5 @@ internal sealed class JobListView
         return card;
     }
 
-    private sealed record Group(Np2900.Core.Service.PrinterEntry Printer, Np2900.Core.Service.PrinterState State, List<JobRecord> Jobs);
+    private sealed record Group(PrinterEntry Printer, PrinterState State, List<JobRecord> Jobs);
 }

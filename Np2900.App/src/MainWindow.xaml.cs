@@ -184,7 +184,7 @@ public partial class MainWindow : Window
         // Above nine the badge reads "9+". With twelve unfinished jobs it shows "9+", and with
         // three it shows "3" in the UI culture.
         JobsCount.Text = unfinished > 9 ? "9+" : unfinished.ToString(L10n.Culture);
-        JobsBadge.Background = Palette.Brush(busy ? Palette.Busy : Color.FromRgb(0x8A, 0x80, 0x8C));
+        JobsBadge.Background = Palette.Brush(busy ? Palette.Busy : Palette.Muted);
         NoteWatching();
     }
 

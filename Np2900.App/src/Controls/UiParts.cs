@@ -64,7 +64,7 @@ public static class UiParts
             Text = label.ToUpper(L10n.Culture),
             FontSize = 10,
             FontWeight = FontWeights.SemiBold,
-            Foreground = Palette.Brush(Color.FromRgb(0x8A, 0x80, 0x8C)),
+            Foreground = Palette.Brush(Palette.Muted),
             TextWrapping = TextWrapping.Wrap,
             TextAlignment = right ? TextAlignment.Right : TextAlignment.Left
         });

@@ -148,7 +148,7 @@ public partial class AboutPage
             }
 
             SaveNote.Text = L10n.F("about.log.saved", name);
-            SaveNote.Foreground = Palette.Brush(Color.FromRgb(0x1F, 0x7A, 0x34));
+            SaveNote.Foreground = Palette.Brush(Palette.Good);
             SaveNote.Visibility = Visibility.Visible;
             Log.Info($"about: the log saved for support ({path})");
             // The /select switch opens the Desktop with the new zip highlighted. A failure here

@@ -171,11 +171,11 @@ public partial class SettingsPage : UserControl
     {
         var c = _app.Config;
         // A comma is accepted as the decimal separator, so "2,5" parses as 2.5 mm.
-        var margin = double.TryParse(FullBleedMargin.Text.Replace(',', '.'),
+        var marginOk = double.TryParse(FullBleedMargin.Text.Replace(',', '.'),
                             System.Globalization.NumberStyles.Float,
                             System.Globalization.CultureInfo.InvariantCulture, out var m) && !(m < 0 || m > 20);
         // On a bad margin nothing is saved, not even the darkness or fit settings.
-        if (!margin)
+        if (!marginOk)
         {
             SaveStatus.Text = L10n.T("settings.margin.bad");
             SaveStatus.Foreground = Palette.Brush(Palette.Bad);

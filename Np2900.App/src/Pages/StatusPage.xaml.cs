@@ -81,12 +81,12 @@ public partial class StatusPage : UserControl
     /// states that are MEANT to alarm.</summary>
     private static Color TitleOf(HeroMode m) => m switch
     {
-        HeroMode.Ready                        => Color.FromRgb(0x1F, 0x7A, 0x34),
-        HeroMode.Receiving or HeroMode.Waiting => Color.FromRgb(0x1F, 0x55, 0x8E),
+        HeroMode.Ready                        => Palette.Good,
+        HeroMode.Receiving or HeroMode.Waiting => Palette.Info,
         HeroMode.Printing                     => Palette.Deep,
         HeroMode.Attention                    => Palette.AmberText,
         HeroMode.Error                        => Palette.Bad,
-        _                                     => Color.FromRgb(0x55, 0x55, 0x55),
+        _                                     => Palette.Gray,
     };
 
     /// <summary>Drive the display. Cheap to re-run; animations restart only for what they animate.</summary>
@@ -192,10 +192,9 @@ public partial class StatusPage : UserControl
     {
         // Take(1) limits this to the first job All() yields for this printer. An older interrupted
         // job is never offered, even if the first one doesn't qualify.
-        var j = _app.Service.Jobs.All().Where(j => j.Printer == e.Number)
+        return _app.Service.Jobs.All().Where(j => j.Printer == e.Number)
             .Take(1).FirstOrDefault(j => j.State == JobState.Failed && j.CanContinue
                 && j.MessageKey is "job.linklost" or "job.interrupted" or "job.stalled" or "job.heldtoolong");
-        return j;
     }
 
     /// <summary>The state as facts — printer and serial on the left, connection and today's count on the right.</summary>
@@ -211,17 +210,15 @@ public partial class StatusPage : UserControl
         if (e.Serial.Length > 0)
             FactsLeft.Children.Add(UiParts.Fact(L10n.T("fact.serial"), e.Serial));
 
-        var good  = Color.FromRgb(0x1F, 0x7A, 0x34);
-        var muted = Color.FromRgb(0x8A, 0x80, 0x8C);
         var look  = e.Serial.Length > 0 ? _app.Service.Look(e.Serial) : null;
         FactsRight.Children.Add(!plugged
-            ? UiParts.Fact(L10n.T("fact.usb"), L10n.T("usb.notconnected"), muted, right: true)
+            ? UiParts.Fact(L10n.T("fact.usb"), L10n.T("usb.notconnected"), Palette.Muted, right: true)
             : look is { Busy: true }
                 ? UiParts.Fact(L10n.T("fact.usb"), L10n.T("usb.inuse"), Palette.Busy, right: true)
-                : UiParts.Fact(L10n.T("fact.usb"), L10n.T("usb.connected"), good, right: true));
+                : UiParts.Fact(L10n.T("fact.usb"), L10n.T("usb.connected"), Palette.Good, right: true));
 
         var today = _app.Service.Jobs.Today(e.Number);
-        FactsRight.Children.Add(UiParts.Fact(L10n.T("fact.today"), L10n.F("printer.today.fmt", today.Item1, today.Item2),
+        FactsRight.Children.Add(UiParts.Fact(L10n.T("fact.today"), L10n.F("printer.today.fmt", today.jobs, today.pages),
             right: true));
     }
 
